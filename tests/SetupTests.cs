@@ -20,6 +20,8 @@ public sealed class SetupTests : IDisposable {
     private string Launcher => Path.Combine(temp, "library", "steamapps", "common", "SMLaunch");
     private string Game => Path.Combine(Launcher, "sm1");
     private string StateFile => Path.Combine(temp, "state", "installed.json");
+    private string ResultFile => Path.Combine(temp, "result.txt");
+    private static readonly string Payload = Path.Combine(Repo, "stubs", "payload.zip");
 
     public SetupTests() { Copy(Path.Combine(Repo, "stubs", "library"), Path.Combine(temp, "library")); }
     public void Dispose() { Directory.Delete(temp, true); }
@@ -31,15 +33,15 @@ public sealed class SetupTests : IDisposable {
     private static IEnumerable<(string Path, string Sha256)> Files(string list) { return Manifest.GetProperty(list).EnumerateArray().Select(f => (f.GetProperty("Path").GetString(), f.GetProperty("Sha256").GetString())); }
     private string InGame(string relative) { return Path.Combine(Game, relative); }
     private (int Code, string Result) RunRaw(string home, params string[] args) {
-        var result = Path.Combine(temp, "result.txt"); File.Delete(result);
+        File.Delete(ResultFile);
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true }; start.ArgumentList.Add(Exe);
         foreach (var arg in args) start.ArgumentList.Add(arg);
         if (home != null) start.Environment["HOME"] = home;
-        using (var process = Process.Start(start)) { process.StandardOutput.ReadToEnd(); process.StandardError.ReadToEnd(); process.WaitForExit(); return (process.ExitCode, File.Exists(result) ? File.ReadAllText(result) : null); }
+        using (var process = Process.Start(start)) { process.StandardOutput.ReadToEnd(); process.StandardError.ReadToEnd(); process.WaitForExit(); return (process.ExitCode, File.Exists(ResultFile) ? File.ReadAllText(ResultFile) : null); }
     }
     // Options given after the mode override the defaults, since Main keeps the last value of a name.
     private (int Code, string Result) Run(string mode, params string[] more) {
-        return RunRaw(null, new[] { "--mode", mode, "--root", Launcher, "--state", Path.Combine(temp, "state"), "--payload", Path.Combine(Repo, "stubs", "payload.zip"), "--result", Path.Combine(temp, "result.txt") }.Concat(more).ToArray());
+        return RunRaw(null, new[] { "--mode", mode, "--root", Launcher, "--state", Path.Combine(temp, "state"), "--payload", Payload, "--result", ResultFile }.Concat(more).ToArray());
     }
     private void AssertBaseline() {
         Assert.Equal(Files("Baseline").Select(f => f.Path).OrderBy(p => p), Directory.GetFiles(Game, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Game, f)).OrderBy(p => p));
@@ -50,12 +52,12 @@ public sealed class SetupTests : IDisposable {
     [Fact]
     public void DetectFindsTheGameThroughALibraryFolder() {
         var home = Path.Combine(temp, "home"); var steam = Path.Combine(temp, "steam");
-        Assert.Equal((0, ""), RunRaw(home, "--mode", "detect", "--result", Path.Combine(temp, "result.txt")));
+        Assert.Equal((0, ""), RunRaw(home, "--mode", "detect", "--result", ResultFile));
         Copy(Path.Combine(Repo, "stubs", "steam"), steam);
         var vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf"); File.WriteAllText(vdf, File.ReadAllText(vdf).Replace("/STUBS", temp));
         var key = Directory.CreateDirectory(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "valve", "steam")).FullName;
         File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"SteamPath\" type=\"string\">" + steam + "</value></values>");
-        Assert.Equal((0, Game), RunRaw(home, "--mode", "detect", "--result", Path.Combine(temp, "result.txt")));
+        Assert.Equal((0, Game), RunRaw(home, "--mode", "detect", "--result", ResultFile));
     }
 
     [Fact]
@@ -104,7 +106,7 @@ public sealed class SetupTests : IDisposable {
     [InlineData("extra.txt", "Unexpected payload entry.")]
     [InlineData("modloader.dll", "Payload checksum failed: modloader.dll")]
     public void InstallRefusesAPayloadThatIsNotTheManifests(string entry, string message) {
-        var payload = Path.Combine(temp, "bad.zip"); File.Copy(Path.Combine(Repo, "stubs", "payload.zip"), payload);
+        var payload = Path.Combine(temp, "bad.zip"); File.Copy(Payload, payload);
         // A replaced entry keeps its size, so only its bytes differ from the manifest.
         using (var zip = ZipFile.Open(payload, ZipArchiveMode.Update)) { var old = zip.GetEntry(entry); var size = old?.Length ?? 1; old?.Delete(); using (var stream = zip.CreateEntry(entry).Open()) stream.Write(new byte[size]); }
         Assert.Equal((2, message), Run("install", "--payload", payload));
@@ -172,7 +174,7 @@ public sealed class SetupTests : IDisposable {
 
     [Fact]
     public void ArgumentsComeInNameValuePairs() {
-        Assert.Equal((2, null), RunRaw(null, "--mode", "check", "--result", Path.Combine(temp, "result.txt"), "--root"));
+        Assert.Equal((2, null), RunRaw(null, "--mode", "check", "--result", ResultFile, "--root"));
         Assert.Equal((2, "Unknown setup mode."), Run("repair"));
     }
 }
