@@ -228,12 +228,11 @@ internal static class Program {
             if (HashBytes(exe) != M.TargetExeHash) throw new InvalidDataException("Patched executable failed verification.");
             File.WriteAllBytes(Under(staging, "Shenmue.exe"), exe);
             // The first install's originals are kept across reinstalls, so uninstall restores the
-            // true pre-mod files rather than a previous mod version.
+            // true pre-mod files rather than a previous mod version; a file they lack, such as one
+            // that a newer version adds, gets its original recorded now.
             var originals = prior != null && !prior.Uninstalled ? prior.Originals.Where(f => !RetiredBridgePaths.Contains(f.Path)).ToList() : new List<OriginalRecord>();
-            if (originals.Count == 0) {
-                Directory.CreateDirectory(Under(StateDirectory, "original"));
-                foreach (var file in files) { var path = Under(root, file.Path); var original = new OriginalRecord { Path = file.Path }; if (File.Exists(path)) { original.Sha256 = Hash(path); original.Backup = "original/" + originals.Count + ".bin"; File.Copy(path, Under(StateDirectory, original.Backup), true); if (Hash(Under(StateDirectory, original.Backup)) != original.Sha256) throw new IOException("Original backup verification failed."); } originals.Add(original); }
-            }
+            Directory.CreateDirectory(Under(StateDirectory, "original"));
+            foreach (var file in files.Where(f => !originals.Any(o => o.Path == f.Path))) { var path = Under(root, file.Path); var original = new OriginalRecord { Path = file.Path }; if (File.Exists(path)) { original.Sha256 = Hash(path); original.Backup = "original/" + originals.Count + ".bin"; File.Copy(path, Under(StateDirectory, original.Backup), true); if (Hash(Under(StateDirectory, original.Backup)) != original.Sha256) throw new IOException("Original backup verification failed."); } originals.Add(original); }
             var journal = Begin(root, files.Concat(retiredBridgeFiles.Select(f => new FileRecord { Path = f.Path })).ToList());
             try {
                 // Checked again right before writing, since the game may have started after the

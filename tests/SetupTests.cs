@@ -153,8 +153,12 @@ public sealed class SetupTests : IDisposable {
     }
 
     [Fact]
-    public void ReinstallKeepsTheFirstOriginals() {
+    public void ReinstallKeepsTheFirstOriginalsAndRecordsAddedFiles() {
         Assert.Equal((0, "OK"), Run("install"));
+        // As if the first install came from a version without bridge/bridge.dll.
+        var state = JsonNode.Parse(File.ReadAllText(StateFile));
+        foreach (var list in new[] { "Managed", "Originals" }) { var files = state[list].AsArray(); files.Remove(files.Single(f => (string)f["Path"] == "bridge/bridge.dll")); }
+        File.WriteAllText(StateFile, state.ToJsonString()); Directory.Delete(InGame("bridge"), true);
         Assert.Equal((0, "OK"), Run("install"));
         Assert.Equal((0, "OK"), Run("uninstall"));
         AssertBaseline();
