@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 internal static class Program {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
-    private static Manifest M;
+    private static Manifest Manifest;
     private static string StateDirectory;
     private static string ResultFile;
     private static readonly HashSet<string> RetiredBridgePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
@@ -103,8 +103,8 @@ internal static class Program {
     private static List<FileRecord> Managed() {
         var files = new List<FileRecord>();
         // The executable is tracked by its patched hash but its baseline size.
-        files.Add(new FileRecord { Path = "Shenmue.exe", Sha256 = M.TargetExeHash, Size = M.Baseline.First(f => f.Path == "Shenmue.exe").Size });
-        files.AddRange(M.Payload);
+        files.Add(new FileRecord { Path = "Shenmue.exe", Sha256 = Manifest.TargetExeHash, Size = Manifest.Baseline.First(f => f.Path == "Shenmue.exe").Size });
+        files.AddRange(Manifest.Payload);
         return files;
     }
     private static HashSet<string> Allowed() { return new HashSet<string>(Managed().Select(f => f.Path), StringComparer.OrdinalIgnoreCase); }
@@ -116,7 +116,7 @@ internal static class Program {
     }
     private static void Check(string root) {
         Closed(); var state = State(root); var installed = state != null && !state.Uninstalled;
-        var expected = new HashSet<string>(M.Baseline.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
+        var expected = new HashSet<string>(Manifest.Baseline.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
         if (installed) foreach (var file in state.Managed) expected.Add(file.Path);
         foreach (var entry in Directory.EnumerateFileSystemEntries(root)) if ((File.GetAttributes(entry) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Linked game files are not supported.");
         var stack = new Stack<string>(); stack.Push(root);
@@ -129,7 +129,7 @@ internal static class Program {
         }
         // While installed, the executable may differ from the baseline only if it matches the
         // patched hash exactly.
-        foreach (var file in M.Baseline) { var path = Under(root, file.Path); if (!File.Exists(path)) Error("MissingFile", file.Path); var hash = Hash(path); var exempt = installed && file.Path == "Shenmue.exe" && hash == M.TargetExeHash; if (hash != file.Sha256 && !exempt) Error("ChangedFile", file.Path); }
+        foreach (var file in Manifest.Baseline) { var path = Under(root, file.Path); if (!File.Exists(path)) Error("MissingFile", file.Path); var hash = Hash(path); var exempt = installed && file.Path == "Shenmue.exe" && hash == Manifest.TargetExeHash; if (hash != file.Sha256 && !exempt) Error("ChangedFile", file.Path); }
         // Opening each managed file for exclusive read/write fails early if another process holds
         // it, before any change is made.
         foreach (var file in Managed()) { var path = Under(root, file.Path); if (File.Exists(path)) using (var handle = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
@@ -209,7 +209,7 @@ internal static class Program {
         var prior = State(root); var retiredBridgeFiles = RetiredBridgeFiles(root, prior);
         var staging = Under(StateDirectory, "staging-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(staging);
         try {
-            var payloadByPath = M.Payload.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase); var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var payloadByPath = Manifest.Payload.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase); var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (var archive = ZipFile.OpenRead(payload)) {
                 foreach (var entry in archive.Entries) {
                     // Each archive entry must be a distinct manifest path with the declared size;
@@ -220,12 +220,12 @@ internal static class Program {
                     if (Hash(staged) != expected.Sha256) throw new InvalidDataException("Payload checksum failed: " + expected.Path);
                 }
             }
-            if (seen.Count != M.Payload.Count) throw new InvalidDataException("Incomplete payload.");
+            if (seen.Count != Manifest.Payload.Count) throw new InvalidDataException("Incomplete payload.");
             var exe = File.ReadAllBytes(Under(root, "Shenmue.exe"));
             // Patches are applied only to the unmodified executable; an already patched one passes
             // straight to the hash check.
-            if (HashBytes(exe) == M.OriginalExeHash) foreach (var patch in M.Patch) { var data = Convert.FromBase64String(patch.Data); if (patch.Offset < 0 || patch.Offset + data.Length > exe.Length) throw new InvalidDataException("Invalid patch."); Buffer.BlockCopy(data, 0, exe, patch.Offset, data.Length); }
-            if (HashBytes(exe) != M.TargetExeHash) throw new InvalidDataException("Patched executable failed verification.");
+            if (HashBytes(exe) == Manifest.OriginalExeHash) foreach (var patch in Manifest.Patch) { var data = Convert.FromBase64String(patch.Data); if (patch.Offset < 0 || patch.Offset + data.Length > exe.Length) throw new InvalidDataException("Invalid patch."); Buffer.BlockCopy(data, 0, exe, patch.Offset, data.Length); }
+            if (HashBytes(exe) != Manifest.TargetExeHash) throw new InvalidDataException("Patched executable failed verification.");
             File.WriteAllBytes(Under(staging, "Shenmue.exe"), exe);
             // The first install's originals are kept across reinstalls, so uninstall restores the
             // true pre-mod files rather than a previous mod version; a file they lack, such as one
@@ -244,7 +244,7 @@ internal static class Program {
                 VerifyManaged(root, files);
                 // The new state is only proposed here; installed.json changes on commit, which
                 // lets the caller defer it.
-                Save("proposed.json", new InstallState { Root = root, Version = M.Version, Transaction = journal.Id, Originals = originals, Managed = files });
+                Save("proposed.json", new InstallState { Root = root, Version = Manifest.Version, Transaction = journal.Id, Originals = originals, Managed = files });
                 if (!defer) Commit(root);
             } catch { Rollback(root); throw; }
         } finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
@@ -272,7 +272,7 @@ internal static class Program {
         }
         var journal = Begin(root, changed);
         try { foreach (var file in changed) { var original = state.Originals.First(p => p.Path == file.Path); var path = Under(root, file.Path); if (original.Backup != null) AtomicCopy(Under(StateDirectory, original.Backup), path); else if (File.Exists(path)) File.Delete(path); }
-            foreach (var directory in M.Payload.Select(f => Path.GetDirectoryName(Under(root, f.Path))).Distinct().OrderByDescending(s => s.Length)) if (directory != root && Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any()) Directory.Delete(directory);
+            foreach (var directory in Manifest.Payload.Select(f => Path.GetDirectoryName(Under(root, f.Path))).Distinct().OrderByDescending(s => s.Length)) if (directory != root && Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any()) Directory.Delete(directory);
             // Saving the state with the journal Id before cleanup makes a later Rollback see the
             // transaction as finished.
             state.Uninstalled = true; state.Transaction = journal.Id; Save("installed.json", state); CleanTransaction();
@@ -299,7 +299,7 @@ internal static class Program {
         for (int i = 0; i < args.Length; i += 2) { if (i + 1 >= args.Length) return 2; options[args[i]] = args[i + 1]; }
         ResultFile = options.ContainsKey("--result") ? options["--result"] : null;
         try {
-            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("manifest.json")) using (var reader = new StreamReader(stream, Encoding.UTF8)) M = Json.Deserialize<Manifest>(reader.ReadToEnd());
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("manifest.json")) using (var reader = new StreamReader(stream, Encoding.UTF8)) Manifest = Json.Deserialize<Manifest>(reader.ReadToEnd());
             var mode = options["--mode"];
             if (mode == "detect") { if (ResultFile != null) File.WriteAllText(ResultFile, Detect(), new UTF8Encoding(true)); return 0; }
             var root = ResolveRoot(options["--root"]); StatePath(root, options["--state"]);
