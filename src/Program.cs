@@ -132,7 +132,7 @@ internal static class Program {
         foreach (var file in Manifest.Baseline) { var path = Under(root, file.Path); if (!File.Exists(path)) Error("MissingFile", file.Path); var hash = Hash(path); var exempt = installed && file.Path == "Shenmue.exe" && hash == Manifest.TargetExeHash; if (hash != file.Sha256 && !exempt) Error("ChangedFile", file.Path); }
         // Opening each managed file for exclusive read/write fails early if another process holds
         // it, before any change is made.
-        foreach (var file in Managed()) { var path = Under(root, file.Path); if (File.Exists(path)) using (var handle = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
+        foreach (var file in Managed()) { var path = Under(root, file.Path); if (File.Exists(path)) using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
     }
     private static void CleanTransaction() {
         var directory = Under(StateDirectory, "transaction"); if (Directory.Exists(directory)) Directory.Delete(directory, true);
@@ -240,7 +240,7 @@ internal static class Program {
                 Closed();
                 foreach (var file in retiredBridgeFiles) { var path = Under(root, file.Path); if (File.Exists(path)) { if (Hash(path) != file.Sha256) Error("DirtyFile", file.Path); File.Delete(path); } }
                 if (retiredBridgeFiles.Count != 0) { var bridge = Path.GetDirectoryName(Under(root, retiredBridgeFiles[0].Path)); if (Directory.Exists(bridge) && !Directory.EnumerateFileSystemEntries(bridge).Any()) Directory.Delete(bridge); }
-                int i = 0; foreach (var file in files) { AtomicCopy(Under(staging, file.Path), Under(root, file.Path)); i++; }
+                foreach (var file in files) AtomicCopy(Under(staging, file.Path), Under(root, file.Path));
                 VerifyManaged(root, files);
                 // The new state is only proposed here; installed.json changes on commit, which
                 // lets the caller defer it.
@@ -258,7 +258,7 @@ internal static class Program {
         Closed(); var state = State(root); if (state == null || state.Uninstalled) return;
         // Configuration files and the preview text may be edited by the user, so a changed hash is
         // tolerated for them.
-        foreach (var file in state.Managed) { var path = Under(root, file.Path); if (!File.Exists(path)) continue; var actual = Hash(path); var ini = file.Path.EndsWith(".ini", StringComparison.OrdinalIgnoreCase) || file.Path == "ShenmueVR-preview.txt"; var original = state.Originals.First(p => p.Path == file.Path); if (actual != file.Sha256 && actual != original.Sha256 && !ini) Error("ManagedChanged", file.Path); using (var handle = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
+        foreach (var file in state.Managed) { var path = Under(root, file.Path); if (!File.Exists(path)) continue; var actual = Hash(path); var ini = file.Path.EndsWith(".ini", StringComparison.OrdinalIgnoreCase) || file.Path == "ShenmueVR-preview.txt"; var original = state.Originals.First(p => p.Path == file.Path); if (actual != file.Sha256 && actual != original.Sha256 && !ini) Error("ManagedChanged", file.Path); using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
         foreach (var original in state.Originals) if (original.Backup != null && (!File.Exists(Under(StateDirectory, original.Backup)) || Hash(Under(StateDirectory, original.Backup)) != original.Sha256)) throw new InvalidDataException("Original backup failed verification.");
     }
     private static void Uninstall(string root) {
@@ -305,7 +305,7 @@ internal static class Program {
             var root = ResolveRoot(options["--root"]); StatePath(root, options["--state"]);
             // The exclusive lock file stops two setup runs from working on the same state folder
             // at once.
-            using (var lock_ = new FileStream(Under(StateDirectory, "setup.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+            using (new FileStream(Under(StateDirectory, "setup.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
                 if (mode == "install") Install(root, options["--payload"], options.ContainsKey("--defer")); else if (mode == "commit") Commit(root); else if (mode == "rollback") Rollback(root); else if (mode == "check") Check(root); else if (mode == "check-uninstall") CheckUninstall(root); else if (mode == "uninstall") Uninstall(root); else throw new InvalidOperationException("Unknown setup mode.");
             }
             if (ResultFile != null) File.WriteAllText(ResultFile, "OK", new UTF8Encoding(true)); return 0;
