@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 public class FileRecord { public string Path; public string Sha256; public long Size; }
 /// <summary>
